@@ -533,11 +533,15 @@ namespace NMideroHwAccCtrl
             }
             
             // Convert second to internal counter setting (e.g, x 1,000,000)
-            uiVal = (uint)(val * 1000000);
+            long lTicks = (long)val * 1000000;
             
             // Input time unit Sec/Min
             if (unit == 1)      // Minute
-                uiVal = uiVal*60;
+                lTicks = lTicks*60;
+            // The counter at 0x04 holds 32 bits, so a longer timeout is refused.
+            if (lTicks > uint.MaxValue)
+                return false;
+            uiVal = (uint)lTicks;
             // Setup internal WDT counter for TIMEOUT
             lpc_write(AST2500_WDT_BASE + 0x04, uiVal ,2);
             //Aspeed write magic 0x4755
@@ -568,7 +572,8 @@ namespace NMideroHwAccCtrl
             uiVal|=0x0009;
             lpc_write(AST2500_WDT_BASE + 0x0c, uiVal ,2);
 
-            // Returns true on every path, because the port writes report no failure.
+            // Returns true on every path but a too-long timeout, because the port writes report no
+            // failure.
             return true;
         }
 

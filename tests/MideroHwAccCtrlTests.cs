@@ -99,6 +99,10 @@ public class MideroHwAccCtrlTests
         Assert.True(MideroHwAccCtrl._EnableWDT(2, 1));
         Assert.InRange(MideroHwAccCtrl._ReadWDT(1), 1, 2);
         Assert.InRange(MideroHwAccCtrl._ReadWDT(0), 119, 120);
+
+        // 72 minutes needs more ticks than the 32-bit counter holds.
+        Assert.False(MideroHwAccCtrl._EnableWDT(72, 1));
+        Assert.InRange(MideroHwAccCtrl._ReadWDT(0), 118, 120);
     }
 
     [Fact]
