@@ -98,7 +98,7 @@ namespace NMideroHwAccCtrl
         private static uint lpc_read(uint ulAddress, byte jmode)
         {
             uint ulData=0;
-            byte ulTmp = 0;
+            byte jTmp = 0;
 
             open_aspeed_sio_password();
             enable_aspeed_LDU(0x0D);
@@ -134,17 +134,17 @@ namespace NMideroHwAccCtrl
             }    
             // Data comes back most significant byte first, from F4 to F7.
             outportb(iIDX, 0xF4);
-            inportb(iDAT, out ulTmp);
-            ulData |= (uint)ulTmp << 24;
+            inportb(iDAT, out jTmp);
+            ulData |= (uint)jTmp << 24;
             outportb(iIDX, 0xF5);
-            inportb(iDAT, out ulTmp);
-            ulData |= (uint)ulTmp << 16;
+            inportb(iDAT, out jTmp);
+            ulData |= (uint)jTmp << 16;
             outportb(iIDX, 0xF6);
-            inportb(iDAT, out ulTmp);
-            ulData |= (uint)ulTmp << 8;
+            inportb(iDAT, out jTmp);
+            ulData |= (uint)jTmp << 8;
             outportb(iIDX, 0xF7);
-            inportb(iDAT, out ulTmp);
-            ulData |= ulTmp;
+            inportb(iDAT, out jTmp);
+            ulData |= jTmp;
             
             disable_aspeed_LDU(0x0D);
             close_aspeed_sio_password();
