@@ -582,7 +582,7 @@ namespace NMideroHwAccCtrl
         {
             uint val =lpc_read(AST2500_WDT_BASE , 2);
             // Convert reload setting to second
-            val = (uint) (val / 1000000);
+            val = val / 1000000;
             if (unit == 1)      // unit : Minute
                 val = val / 60;
             return (short)val;
@@ -608,7 +608,7 @@ namespace NMideroHwAccCtrl
             // Values longer than the 255-character buffer are truncated, and a missing key returns
             // the empty default. IniPath must be set before either INI call.
             StringBuilder temp = new StringBuilder(255);
-            int i = Win32.GetPrivateProfileString(Section, Key, "", temp, 255, IniPath);
+            Win32.GetPrivateProfileString(Section, Key, "", temp, 255, IniPath);
             return temp.ToString();
         }
 
